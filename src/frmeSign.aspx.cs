@@ -1,6 +1,7 @@
 using ValtaTor.App_Code;
 using System;
 using System.Data;
+using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 

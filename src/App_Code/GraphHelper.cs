@@ -118,7 +118,8 @@ namespace ValtaTor.App_Code
 
             try
             {
-                PdfWriter writer = PdfWriter.GetInstance(document, new FileStream(DocuSignedFile, FileMode.Create));
+                FileStream output = new FileStream(DocuSignedFile, FileMode.Create);
+                PdfWriter writer = PdfWriter.GetInstance(document, output);
                 document.Open();
                 PdfContentByte cb = writer.DirectContent;
                 string aPdfFile = MapPathInFolder("~/DocuSign/", fileName);
@@ -185,6 +186,7 @@ namespace ValtaTor.App_Code
 
                 document.Add(table);
                 document.Close();
+                output.Close();
 
                 var file = await PutFilesAsync(sharingUrl, DocuSignedFile);
                 return "";

@@ -1,0 +1,2 @@
+CREATE TABLE tblTickets_ClientActivity (ClientID INT NOT NULL, BackupInfo NVARCHAR(1000) NOT NULL);
+CREATE TABLE tblDocuSign (ClientID INT NOT NULL, UserName NVARCHAR(200) NOT NULL, DocumentType NVARCHAR(50) NOT NULL, eSignedDate DATETIME NOT NULL);
