@@ -65,13 +65,17 @@ namespace ValtaTor
                 DataView dv = (DataView)sqlDSPDF.Select(DataSourceSelectArguments.Empty);
                 if (dv != null && dv.Count > 0)
                 {
-                    hdnUrl.Value = dv.Table.Rows[0][0].ToString();
+                    ViewState["Url"] = hdnUrl.Value = dv.Table.Rows[0][0].ToString();
                     var file = await GraphHelper.GetFilesAsync(hdnUrl.Value);
                     if (file != null)
                     {
-                        hdnFileName.Value = file.Name;
+                        ViewState["FileName"] = hdnFileName.Value = file.Name;
                         string graphId = file.ETag.Split(',')[0].Replace('"', ' ').Replace(@"\", "").Trim();
                         pdfviewer.Src = "https://tenant-my.sharepoint.example/personal/helpdesk_tenant_example/_layouts/15/embed.aspx?UniqueId=" + graphId;
+                    }
+                    else
+                    {
+                        lblErrMsg.Text = "Backup Document could not be downloaded";
                     }
                 }
                 else
@@ -95,7 +99,7 @@ namespace ValtaTor
             mpeBillingNote.Show();
         }
 
-        protected void btnSave_Click(object sender, EventArgs e)
+        protected async void btnSave_Click(object sender, EventArgs e)
         {
             try
             {
@@ -121,7 +125,7 @@ namespace ValtaTor
 
                 if (dv != null && dv.Count > 0)
                 {
-                    var f = GraphHelper.AddCommentsToFileAsync(hdnUrl.Value, hdnFileName.Value, dv);
+                    var f = await GraphHelper.AddCommentsToFileAsync((string)ViewState["Url"], (string)ViewState["FileName"], dv);
                     Bind_PDF();
                 }
                 else

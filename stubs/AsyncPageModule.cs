@@ -1,5 +1,5 @@
 // Stand-in for what IIS gives an Async="true" page, which Mono does not: the async work that the page starts
-// ends before the page renders, its continuations run on the request's thread.
+// ends before the page renders, its continuations run on the request's thread, with HttpContext.Current.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -19,7 +19,9 @@ namespace Stubs
                 {
                     var context = new PageSynchronizationContext();
                     SynchronizationContext.SetSynchronizationContext(context);
+                    AsyncFlowControl flow = ExecutionContext.SuppressFlow();
                     page.PreRenderComplete += (s, a) => context.Pump();
+                    page.Unload += (s, a) => flow.Undo();
                 }
             };
             application.PostRequestHandlerExecute += (sender, e) => SynchronizationContext.SetSynchronizationContext(null);
@@ -29,12 +31,11 @@ namespace Stubs
         {
         }
 
-        // Queues continuations until the page's async void methods have ended; later ones go to the thread pool.
+        // Queues continuations until the page's async void methods have ended.
         private class PageSynchronizationContext : SynchronizationContext
         {
             private readonly Queue<Action> queue = new Queue<Action>();
             private int pending;
-            private bool pumped;
 
             public override void OperationStarted()
             {
@@ -57,14 +58,9 @@ namespace Stubs
             {
                 lock (queue)
                 {
-                    if (!pumped)
-                    {
-                        queue.Enqueue(() => callback(state));
-                        Monitor.Pulse(queue);
-                        return;
-                    }
+                    queue.Enqueue(() => callback(state));
+                    Monitor.Pulse(queue);
                 }
-                ThreadPool.QueueUserWorkItem(s => callback(state));
             }
 
             public void Pump()
@@ -80,7 +76,6 @@ namespace Stubs
                         }
                         if (queue.Count == 0)
                         {
-                            pumped = true;
                             return;
                         }
                         action = queue.Dequeue();

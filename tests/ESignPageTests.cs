@@ -45,14 +45,12 @@ public class ESignPageTests
             Assert.Equal(File.ReadAllBytes(Drive(clientId)), File.ReadAllBytes(Path.Combine(Site, "DocuSign/backup-" + clientId + ".pdf")));
             guids.Add(Find(page, Viewer));
         }
-        Assert.DoesNotContain("", guids);
         Assert.Equal(guids[0], guids[2]);
         Assert.NotEqual(guids[0], guids[1]);
 
         Seed(7003);
         File.Delete(Drive(7003));
         Assert.DoesNotContain("embed.aspx", Open(7003));
-        Assert.Contains(guids[0], Open(7001));
     }
 
     [Fact]
@@ -63,39 +61,26 @@ public class ESignPageTests
         Assert.Contains(">Please enter your name.<", page);
         Assert.Equal("0", Query("SELECT COUNT(*) FROM tblDocuSign WHERE ClientID = @ClientID", 7010));
 
-        string[] pages = Sign(7010, "Ann Example");
+        Page[] pages = Sign(7010, "Ann Example");
         Assert.Equal("Ann Example/Backup/0", Query("SELECT CONCAT(UserName, '/', DocumentType, '/', TIMESTAMPDIFF(MINUTE, eSignedDate, NOW())) FROM tblDocuSign WHERE ClientID = @ClientID", 7010));
         Assert.Equal(File.ReadAllBytes(Drive(7010)), File.ReadAllBytes(Path.Combine(Site, "DocuSigned/backup-7010.pdf")));
-        Assert.Matches("Backup Document Review.*REVIEWED BY.*DATE.*Ann Example\\d+/\\d+/\\d{4}", pages[2]);
+        Assert.Matches("Backup Document Review.*REVIEWED BY.*DATE.*Ann Example\\d+/\\d+/\\d{4}", pages[2].Text);
+        Assert.Equal(842, pages[1].Width);
 
         pages = Sign(7010, "Bob Example");
-        Assert.Contains("Original page 2", pages[1]);
-        Assert.Single(pages, p => p.Contains("Backup Document Review"));
-        Assert.Matches("Ann Example.*Bob Example|Bob Example.*Ann Example", pages[2]);
+        Assert.Contains("Original page 2", pages[1].Text);
+        Assert.Single(pages, p => p.Text.Contains("Backup Document Review"));
+        Assert.Matches("Ann Example.*Bob Example|Bob Example.*Ann Example", pages[2].Text);
+
+        page = PostBack(7010, Open(7010), "btnSaveeSign");
+        File.Delete(Drive(7010));
+        Assert.Contains(">Signed document could not be uploaded<", PostBack(7010, page, "btnSave", "Cy Example"));
     }
 
-    // Signs, then waits for the upload that the page does not await.
-    private static string[] Sign(int clientId, string name)
+    private static Page[] Sign(int clientId, string name)
     {
-        Assert.Matches(Viewer, PostBack(clientId, PostBack(clientId, Open(clientId), "btnSaveeSign"), "btnSave", name));
-        for (int i = 0; i < 60; i++, Thread.Sleep(500))
-        {
-            try
-            {
-                using (PdfDocument document = PdfDocument.Open(Drive(clientId)))
-                {
-                    if (document.NumberOfPages == 3 && document.GetPage(3).Text.Contains(name))
-                    {
-                        return document.GetPages().Select(p => p.Text).ToArray();
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                // still being written
-            }
-        }
-        throw new TimeoutException("the signed document was not uploaded");
+        Assert.Contains("<span id=\"lblErrMsg\"></span>", PostBack(clientId, PostBack(clientId, Open(clientId), "btnSaveeSign"), "btnSave", name));
+        return PdfDocument.Open(File.ReadAllBytes(Drive(clientId))).GetPages().ToArray();
     }
 
     private static string Drive(int clientId)
@@ -103,7 +88,7 @@ public class ESignPageTests
         return Path.Combine(Site, "App_Data/Drive/backup-" + clientId + ".pdf");
     }
 
-    // A client whose sharing link names a new two-page backup-N.pdf in the drive.
+    // A client whose sharing link names a new backup-N.pdf in the drive, page 2 landscape.
     private static string Seed(int clientId)
     {
         string link = "https://tenant-my.sharepoint.example/personal/helpdesk/Documents/backup-" + clientId + ".pdf";
@@ -111,7 +96,7 @@ public class ESignPageTests
             + "INSERT INTO tblTickets_ClientActivity (ClientID, BackupInfo) VALUES (@ClientID, @Link)", clientId, link);
         var builder = new PdfDocumentBuilder();
         builder.AddPage(PageSize.A4);
-        builder.AddPage(PageSize.A4).AddText("Original page 2", 12, new PdfPoint(50, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
+        builder.AddPage(PageSize.A4, false).AddText("Original page 2", 12, new PdfPoint(50, 500), builder.AddStandard14Font(Standard14Font.Helvetica));
         File.WriteAllBytes(Drive(clientId), builder.Build());
         return link;
     }

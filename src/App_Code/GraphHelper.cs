@@ -54,6 +54,7 @@ namespace ValtaTor.App_Code
                 var request = new HttpRequestMessage(HttpMethod.Get, graphClient.BaseUrl + "/shares/" + encodedUrl + "/driveitem/content");
                 await graphClient.AuthenticationProvider.AuthenticateRequestAsync(request);
                 var response = await graphClient.HttpProvider.SendAsync(request);
+                response.EnsureSuccessStatusCode();
                 var temp = await response.Content.ReadAsByteArrayAsync();
                 System.IO.File.WriteAllBytes(MapPathInFolder("DocuSign/", driveItem.Name), temp);
 
@@ -115,6 +116,7 @@ namespace ValtaTor.App_Code
             string DocuSignedFile = MapPathInFolder("~/DocuSigned/", fileName);
 
             Document document = new Document();
+            PdfReader reader = null;
 
             try
             {
@@ -123,11 +125,11 @@ namespace ValtaTor.App_Code
                 document.Open();
                 PdfContentByte cb = writer.DirectContent;
                 string aPdfFile = MapPathInFolder("~/DocuSign/", fileName);
-                PdfReader reader = new PdfReader(aPdfFile);
+                reader = new PdfReader(aPdfFile);
 
                 for (int i = 1; i < reader.NumberOfPages + 1; i++)
                 {
-                    document.SetPageSize(reader.GetPageSizeWithRotation(1));
+                    document.SetPageSize(reader.GetPageSizeWithRotation(i));
                     document.NewPage();
 
                     if (i == 1)
@@ -189,6 +191,10 @@ namespace ValtaTor.App_Code
                 output.Close();
 
                 var file = await PutFilesAsync(sharingUrl, DocuSignedFile);
+                if (file == null)
+                {
+                    throw new Exception("Signed document could not be uploaded");
+                }
                 return "";
             }
             catch (Exception e)
@@ -198,6 +204,7 @@ namespace ValtaTor.App_Code
             finally
             {
                 document.Close();
+                reader?.Close();
             }
         }
     }
