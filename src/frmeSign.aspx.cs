@@ -41,7 +41,7 @@ namespace ValtaTor
                     return;
                 }
 
-                hdnClientId.Value = Request.QueryString["clientid"].ToString();
+                hdnClientId.Value = Request.QueryString["clientid"];
 
                 if (!IsPostBack)
                 {
@@ -125,7 +125,7 @@ namespace ValtaTor
 
                 if (dv != null && dv.Count > 0)
                 {
-                    var f = await GraphHelper.AddCommentsToFileAsync((string)ViewState["Url"], (string)ViewState["FileName"], dv);
+                    await GraphHelper.AddCommentsToFileAsync((string)ViewState["Url"], (string)ViewState["FileName"], dv);
                     Bind_PDF();
                 }
                 else
