@@ -55,8 +55,7 @@ namespace ValtaTor.App_Code
                 await graphClient.AuthenticationProvider.AuthenticateRequestAsync(request);
                 var response = await graphClient.HttpProvider.SendAsync(request);
                 response.EnsureSuccessStatusCode();
-                var temp = await response.Content.ReadAsByteArrayAsync();
-                System.IO.File.WriteAllBytes(MapPathInFolder("DocuSign/", driveItem.Name), temp);
+                System.IO.File.WriteAllBytes(MapPathInFolder("DocuSign/", driveItem.Name), await response.Content.ReadAsByteArrayAsync());
 
                 return driveItem;
             }
