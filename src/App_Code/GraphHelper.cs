@@ -157,19 +157,19 @@ namespace ValtaTor.App_Code
 
                 document.NewPage();
                 Paragraph phrase = new Paragraph();
-                Font titleFont1 = new Font(Font.FontFamily.HELVETICA, 15, Font.BOLD, BaseColor.BLACK);
-                Chunk chunk1 = new Chunk("Backup Document Review", titleFont1);
+                Font titleFont = new Font(Font.FontFamily.HELVETICA, 15, Font.BOLD, BaseColor.BLACK);
+                Chunk titleChunk = new Chunk("Backup Document Review", titleFont);
                 phrase.Alignment = Element.ALIGN_CENTER;
-                phrase.Add(chunk1);
+                phrase.Add(titleChunk);
                 document.Add(phrase);
 
                 phrase = new Paragraph();
                 Font DescriptionFont = new Font(Font.FontFamily.HELVETICA, 12, Font.NORMAL, BaseColor.BLACK);
-                Chunk chunk2 = new Chunk(" ", DescriptionFont);
-                phrase.Add(chunk2);
+                Chunk blankChunk = new Chunk(" ", DescriptionFont);
+                phrase.Add(blankChunk);
                 document.Add(phrase);
 
-                phrase.Add(chunk2);
+                phrase.Add(blankChunk);
                 document.Add(phrase);
 
                 var table = new PdfPTable(2);
